@@ -1,0 +1,87 @@
+// The shell's jobs (../shared/JOBS.md), each run through page script in the running program:
+// Program.Main shows MainForm, InitAsync runs on the WebView2 stand-in, and window.RiaBridge
+// reaches RiaNativeHost as it does in the browser. Every path here is under HOME, so .ci/run
+// points HOME at a fresh temporary folder.
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.WinForms;
+using Xunit;
+
+namespace RiaMusicShell.Tests
+{
+    /// <summary>The program, started as its entry point starts it, on its own UI thread.</summary>
+    sealed class Shell : IDisposable
+    {
+        internal static readonly string Home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        internal static readonly string Data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RiaMusic");
+        internal static readonly string Config = Path.Combine(Data, "windows-shell.json");
+        internal readonly StringWriter Output = new StringWriter();
+        internal MainForm Form;
+        internal WebView2 View;
+        private readonly Thread ui;
+
+        /// <summary>Starts with windows-shell.json listing these library folders, or with none.</summary>
+        internal Shell(params string[] libraryFolders)
+        {
+            Directory.CreateDirectory(Data);
+            File.WriteAllText(Config, "{\"LibraryFolders\":[" + string.Join(",", libraryFolders.Select(f => "\"" + f + "\"")) + "]}");
+            Console.SetOut(Output);
+            ui = new Thread(() => typeof(MainForm).Assembly.EntryPoint.Invoke(null, null));
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            // The page is open once InitAsync has set Source; a failed start never sets it. Mono runs
+            // an Invoke on the caller's thread while the form loads, so BeginInvoke waits for the loop.
+            for (int i = 0; View == null; i++)
+            {
+                if (i == 1200) throw new InvalidOperationException("the page never opened: " + Output);
+                Thread.Sleep(50);
+                Form = Application.OpenForms.OfType<MainForm>().FirstOrDefault();
+                if (Form == null || !Form.IsHandleCreated) continue;
+                Form.EndInvoke(Form.BeginInvoke(new Action(() =>
+                {
+                    WebView2 view = Form.Controls.OfType<WebView2>().Single();
+                    if (view.Source != null) View = view;
+                })));
+            }
+        }
+
+        /// <summary>Runs a line of page script as the console does, on the caller's thread.</summary>
+        internal string Run(string script) { return View.CoreWebView2.Evaluate(script); }
+
+
+        public void Dispose()
+        {
+            Form.Invoke(new Action(Form.Close));
+            ui.Join();
+        }
+    }
+
+    public class ShellTests
+    {
+
+        [Fact]
+        public void StartOpensTheAppPageWithTheBridge()
+        {
+            using (Shell shell = new Shell())
+            {
+                Assert.Equal("RiaMusic", shell.Form.Text);
+                Assert.Equal("https://riamusic.local/index.html", shell.View.Source.AbsoluteUri);
+                Assert.Equal("\"object\"", shell.Run("typeof RiaBridge"));
+                Assert.Contains("event ria-bridge-ready {\"platform\":\"windows\"}", shell.Output.ToString());
+            }
+        }
+
+        [Fact]
+        public void BridgeInfoDescribesTheWindowsShell()
+        {
+            using (Shell shell = new Shell())
+            {
+                Assert.Equal("[\"windows\",\"1.0.0\",true,true,\"https://lib0.riamusic.local/a.mp3\"]",
+                    shell.Run("[RiaBridge.platform(), RiaBridge.appVersion(), RiaBridge.capabilities().pickFolder, RiaBridge.capabilities().userData, RiaBridge.resolvePlayableUri('https://lib0.riamusic.local/a.mp3')]"));
+            }
+        }
+    }
+}
