@@ -55,23 +55,24 @@ namespace RiaMusicShell
         internal static string SafeUserDataPath(string relative)
         {
             string root = UserDataRoot();
-            // Slashes become backslashes and leading ones are stripped, because Path.Combine
-            // returns a rooted second argument unchanged and would drop the root.
-            string rel = (relative ?? "").Replace('/', '\\');
-            while (rel.StartsWith("\\")) rel = rel.Substring(1);
+            // Slashes become the platform's separator ('\' on Windows) and leading ones are
+            // stripped, because Path.Combine returns a rooted second argument unchanged and would
+            // drop the root.
+            string rel = (relative ?? "").Replace('/', Path.DirectorySeparatorChar);
+            while (rel.StartsWith(Path.DirectorySeparatorChar.ToString())) rel = rel.Substring(1);
             // The trailing separator keeps the prefix test from accepting a sibling folder. With
             // root "...\RiaMusic\data\", the input "..\data2\x" resolves to
             // "...\RiaMusic\data2\x", which fails the test and returns null.
-            string rootFull = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+            string rootFull = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string combined = Path.GetFullPath(Path.Combine(rootFull, rel));
             if (!combined.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
             {
                 // allow exact root folder
-                string trimmed = combined.TrimEnd('\\');
+                string trimmed = combined.TrimEnd(Path.DirectorySeparatorChar);
                 // A path that resolves to the root itself without a trailing separator, such as
                 // ".", fails the prefix test but is accepted here. Every other path outside the
                 // root returns null.
-                if (!string.Equals(trimmed, rootFull.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)) return null;
+                if (!string.Equals(trimmed, rootFull.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase)) return null;
             }
             return combined;
         }
@@ -345,9 +346,9 @@ namespace RiaMusicShell
         {
             try
             {
-                // Separators are trimmed at both ends, so an empty path, "/" or "\" lists the data
-                // root.
-                string dir = (path ?? "").Replace('/', '\\').Trim('\\');
+                // Separators are trimmed at both ends, so an empty path, "/" or (on Windows) "\"
+                // lists the data root.
+                string dir = (path ?? "").Replace('/', Path.DirectorySeparatorChar).Trim(Path.DirectorySeparatorChar);
                 string full = Program.SafeUserDataPath(dir);
                 if (full == null) return "{\"ok\":false,\"error\":\"invalid path\",\"files\":[],\"dirs\":[]}";
                 // A directory that does not exist counts as an empty listing, not an error.
@@ -440,15 +441,15 @@ namespace RiaMusicShell
                     // simple parse for LibraryFolders array of strings
                     var cfg = new ShellConfig();
                     // Every quoted string in the file is examined. Only values that look like
-                    // drive paths (":\") or UNC paths ("\\") are kept, so the key name
-                    // "LibraryFolders" is never taken as a folder.
+                    // drive paths (":\"), UNC paths ("\\") or paths rooted at "/" are kept, so the
+                    // key name "LibraryFolders" is never taken as a folder.
                     var matches = System.Text.RegularExpressions.Regex.Matches(text, "\"([^\"]+)\"");
                     foreach (System.Text.RegularExpressions.Match m in matches)
                     {
                         // Only doubled backslashes are unescaped, which matches what JsonQuote
                         // writes for plain paths. For example, "C:\\Music" becomes "C:\Music".
                         string v = m.Groups[1].Value.Replace("\\\\", "\\");
-                        if (v.Contains(":\\") || v.StartsWith("\\\\"))
+                        if (v.Contains(":\\") || v.StartsWith("\\\\") || v.StartsWith("/"))
                         {
                             if (!cfg.LibraryFolders.Contains(v, StringComparer.OrdinalIgnoreCase)) cfg.LibraryFolders.Add(v);
                         }

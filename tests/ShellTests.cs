@@ -61,6 +61,18 @@ namespace RiaMusicShell.Tests
 
     public class ShellTests
     {
+        private static string Folder(string name, params string[] files)
+        {
+            string folder = Path.Combine(Shell.Home, name);
+            Directory.CreateDirectory(folder);
+            foreach (string file in files)
+            {
+                string path = Path.Combine(folder, file);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, file);
+            }
+            return folder;
+        }
 
         [Fact]
         public void StartOpensTheAppPageWithTheBridge()
@@ -81,6 +93,46 @@ namespace RiaMusicShell.Tests
             {
                 Assert.Equal("[\"windows\",\"1.0.0\",true,true,\"https://lib0.riamusic.local/a.mp3\"]",
                     shell.Run("[RiaBridge.platform(), RiaBridge.appVersion(), RiaBridge.capabilities().pickFolder, RiaBridge.capabilities().userData, RiaBridge.resolvePlayableUri('https://lib0.riamusic.local/a.mp3')]"));
+            }
+        }
+
+        [Fact]
+        public void LibraryFolderIsKeptAcrossStarts()
+        {
+            string kept = Folder("Kept", "kept.mp3");
+            using (Shell shell = new Shell(kept))
+            {
+                Assert.Equal("[{\"granted\":true},[\"kept.mp3\"]]",
+                    shell.Run("[await RiaBridge.getMediaPermissionStatus(), (await RiaBridge.scanMedia('audio')).items.map(i => i.name)]"));
+            }
+        }
+
+        [Fact]
+        public void AppDataWriteReadListAndDelete()
+        {
+            string data = Path.Combine(Shell.Data, "data");
+            if (Directory.Exists(data)) Directory.Delete(data, true);
+            using (Shell shell = new Shell())
+            {
+                Assert.Equal("{\"ok\":true,\"path\":\"notes/a.txt\"}", shell.Run("await RiaBridge.userDataWrite('notes/a.txt', 'hello')"));
+                Assert.Equal("hello", File.ReadAllText(Path.Combine(data, "notes", "a.txt")));
+                Assert.Equal("{\"ok\":true,\"path\":\"notes/a.txt\",\"content\":\"hello\"}", shell.Run("await RiaBridge.userDataRead('notes/a.txt')"));
+                Assert.Equal("{\"ok\":true,\"files\":[],\"dirs\":[\"notes\"]}", shell.Run("await RiaBridge.userDataList('')"));
+                Assert.Equal("{\"ok\":true,\"files\":[\"a.txt\"],\"dirs\":[]}", shell.Run("await RiaBridge.userDataList('notes')"));
+                Assert.Equal("{\"ok\":true}", shell.Run("await RiaBridge.userDataDelete('notes')"));
+                Assert.False(Directory.Exists(Path.Combine(data, "notes")));
+            }
+        }
+
+        [Fact]
+        public void AppDataRefusesPathsOutsideItsFolderAndReportsMissingFiles()
+        {
+            using (Shell shell = new Shell())
+            {
+                Assert.Equal("{\"ok\":false,\"error\":\"invalid path\"}", shell.Run("await RiaBridge.userDataWrite('../x', 'out')"));
+                Assert.Equal("{\"ok\":false,\"error\":\"invalid path\"}", shell.Run("await RiaBridge.userDataWrite('../data2/x', 'out')"));
+                Assert.False(File.Exists(Path.Combine(Shell.Data, "x")));
+                Assert.Equal("{\"ok\":false,\"error\":\"not found\"}", shell.Run("await RiaBridge.userDataRead('missing.txt')"));
             }
         }
     }
