@@ -51,6 +51,37 @@ namespace RiaMusicShell.Tests
         /// <summary>Runs a line of page script as the console does, on the caller's thread.</summary>
         internal string Run(string script) { return View.CoreWebView2.Evaluate(script); }
 
+        /// <summary>
+        /// Answers the folder dialog once it opens: the named folder under the home folder's node
+        /// ("Personal" in Mono's dialog) and OK, or Cancel where name is null.
+        /// </summary>
+        internal Thread AnswerFolderDialog(string name)
+        {
+            Thread answer = new Thread(() =>
+            {
+                bool answered = false;
+                while (!answered)
+                {
+                    Thread.Sleep(50);
+                    Form.Invoke(new Action(() =>
+                    {
+                        Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != Form);
+                        if (dialog == null) return;
+                        if (name != null)
+                        {
+                            TreeView tree = dialog.Controls.OfType<TreeView>().Single();
+                            TreeNode home = tree.Nodes[0].Nodes[0];
+                            home.Expand();
+                            tree.SelectedNode = home.Nodes.Cast<TreeNode>().Single(n => n.Text == name);
+                        }
+                        ((Button)(name != null ? dialog.AcceptButton : dialog.CancelButton)).PerformClick();
+                        answered = true;
+                    }));
+                }
+            });
+            answer.Start();
+            return answer;
+        }
 
         public void Dispose()
         {
@@ -97,6 +128,49 @@ namespace RiaMusicShell.Tests
         }
 
         [Fact]
+        public void PickFolderAddsTheChosenFolderAndScansIt()
+        {
+            string folder = Folder("Picked", "song.mp3");
+            using (Shell shell = new Shell())
+            {
+                Thread answer = shell.AnswerFolderDialog("Picked");
+                Assert.Equal("[\"" + folder + "\",[\"https://lib0.riamusic.local/song.mp3\"]]",
+                    shell.Run("(p => [p.name, p.items.map(i => i.uri)])(await RiaBridge.pickFolder())"));
+                answer.Join();
+                Assert.Equal("{\"LibraryFolders\":[\"" + folder + "\"]}", File.ReadAllText(Shell.Config));
+
+                answer = shell.AnswerFolderDialog(null);
+                Assert.Equal("{\"granted\":false,\"kind\":\"audio\",\"folder\":null}", shell.Run("await RiaBridge.requestMediaPermission('audio')"));
+                answer.Join();
+            }
+        }
+
+        [Fact]
+        public void LibraryStatusIsNotGrantedWithoutFolders()
+        {
+            using (Shell shell = new Shell())
+            {
+                Assert.Equal("{\"granted\":false}", shell.Run("await RiaBridge.getMediaPermissionStatus()"));
+            }
+        }
+
+        [Fact]
+        public void ScanListsEachKindWithPlayableUris()
+        {
+            string music = Folder("Music", "a.mp3", "Live Set/#1.flac", "c.mp4", "notes.txt");
+            using (Shell shell = new Shell(music))
+            {
+                Assert.Equal("[[\"Live Set/#1.flac\",\"https://lib0.riamusic.local/Live%20Set/%231.flac\",true],[\"a.mp3\",\"https://lib0.riamusic.local/a.mp3\",true]]",
+                    shell.Run("await Promise.all((await RiaBridge.scanMedia('audio')).items.sort((a, b) => a.relativePath < b.relativePath ? -1 : 1).map(async i => [i.relativePath, i.uri, (await fetch(i.uri)).ok]))"));
+                Assert.Equal("[[\"c.mp4\",\"video/*\"]]", shell.Run("(await RiaBridge.scanMedia('video')).items.map(i => [i.name, i.type])"));
+            }
+            using (Shell shell = new Shell(Path.Combine(Shell.Home, "missing")))
+            {
+                Assert.Equal("{\"supported\":true,\"granted\":true,\"items\":[]}", shell.Run("await RiaBridge.scanMedia('audio')"));
+            }
+        }
+
+        [Fact]
         public void LibraryFolderIsKeptAcrossStarts()
         {
             string kept = Folder("Kept", "kept.mp3");
@@ -133,6 +207,31 @@ namespace RiaMusicShell.Tests
                 Assert.Equal("{\"ok\":false,\"error\":\"invalid path\"}", shell.Run("await RiaBridge.userDataWrite('../data2/x', 'out')"));
                 Assert.False(File.Exists(Path.Combine(Shell.Data, "x")));
                 Assert.Equal("{\"ok\":false,\"error\":\"not found\"}", shell.Run("await RiaBridge.userDataRead('missing.txt')"));
+            }
+        }
+
+        [Fact]
+        public void SaveRecordingWritesToDownloadsAndServesIt()
+        {
+            using (Shell shell = new Shell())
+            {
+                Assert.Equal("[true,\"https://recordings.riamusic.local/take%201.webm\",true]",
+                    shell.Run("(r => fetch(r.playableUri).then(f => [r.ok, r.playableUri, f.ok]))(await RiaBridge.saveRecording('take 1.webm', 'data:audio/webm;base64,AAEC/w=='))"));
+                Assert.Equal(new byte[] { 0, 1, 2, 255 }, File.ReadAllBytes(Path.Combine(Shell.Home, "Downloads", "RiaMusic", "take 1.webm")));
+                Assert.Equal("[false,\"string\"]", shell.Run("(r => [r.ok, typeof r.error])(await RiaBridge.saveRecording('bad.webm', 'data:audio/webm;base64,@@'))"));
+            }
+        }
+
+        [Fact]
+        public void MediaAndLocationAreAllowedForTheAppPageOnly()
+        {
+            const string microphone = "await navigator.mediaDevices.getUserMedia({ audio: true }).then(() => 'allowed', e => e.name)";
+            using (Shell shell = new Shell())
+            {
+                Assert.Equal("\"allowed\"", shell.Run(microphone));
+                Assert.Equal("\"allowed\"", shell.Run("await new Promise(done => navigator.geolocation.getCurrentPosition(() => done('allowed'), e => done(e.code)))"));
+                shell.View.Invoke(new Action(() => shell.View.Source = new Uri("https://example.com/")));
+                Assert.Equal("\"NotAllowedError\"", shell.Run(microphone));
             }
         }
     }
