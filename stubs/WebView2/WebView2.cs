@@ -12,6 +12,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Acornima.Ast;
 using Jint;
 using Jint.Native;
 using Jint.Native.Json;
@@ -164,10 +165,10 @@ namespace Microsoft.Web.WebView2.Core
         {
             try
             {
-                string code = "(async () => (" + line + "\n))()";
-                try { Engine.PrepareScript(code); }
-                catch (ScriptPreparationException) { code = line; }
-                JsValue result = page.Evaluate(code).UnwrapIfPromise();
+                Prepared<Script> script;
+                try { script = Engine.PrepareScript("(async () => (" + line + "\n))()"); }
+                catch (ScriptPreparationException) { script = Engine.PrepareScript(line); }
+                JsValue result = page.Evaluate(script).UnwrapIfPromise();
                 return result.IsUndefined() ? "null" : new JsonSerializer(page).Serialize(result).ToString();
             }
             catch (Exception ex) { return ErrorJson(ex); }
