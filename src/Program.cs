@@ -181,9 +181,12 @@ namespace RiaMusicShell
 
                 core.PermissionRequested += (s, e) =>
                 {
-                    string uri = e.Uri ?? "";
-                    bool isApp = uri.StartsWith("https://" + Program.AppHost, StringComparison.OrdinalIgnoreCase) ||
-                                 uri.StartsWith("https://" + Program.LibHostPrefix + ".", StringComparison.OrdinalIgnoreCase);
+                    // The whole host is compared: the app host, or a library host mapped in the
+                    // latest remap (lib0, lib1 and so on).
+                    Uri page;
+                    string host = Uri.TryCreate(e.Uri, UriKind.Absolute, out page) && page.Scheme == Uri.UriSchemeHttps ? page.Host : "";
+                    bool isApp = string.Equals(host, Program.AppHost, StringComparison.OrdinalIgnoreCase) ||
+                                 mappedFolders.ContainsValue(host);
                     // Only these three kinds are granted automatically, and only for URIs matched
                     // above. Any other request keeps the state WebView2 assigned.
                     if (isApp && (e.PermissionKind == CoreWebView2PermissionKind.Geolocation ||
@@ -270,7 +273,7 @@ namespace RiaMusicShell
                 // last remap, is skipped, since no playable URI can be built for it.
                 if (!mappedFolders.TryGetValue(folder, out host)) continue;
                 IEnumerable<string> files;
-                try { files = Directory.EnumerateFiles(folder, "*.*", SearchOption.AllDirectories); }
+                try { files = EnumerateFilesCompat(folder); }
                 catch { continue; }
                 foreach (string file in files)
                 {
@@ -401,6 +404,16 @@ namespace RiaMusicShell
                 return "{\"ok\":true,\"path\":" + Program.JsonQuote(path) + ",\"playableUri\":" + Program.JsonQuote(playableUri) + ",\"name\":" + Program.JsonQuote(fileName) + "}";
             }
             catch (Exception ex) { return "{\"ok\":false,\"error\":" + Program.JsonQuote(ex.Message) + "}"; }
+        }
+
+        private static IEnumerable<string> EnumerateFilesCompat(string folder)
+        {
+            // Each folder is listed on its own, so a subfolder that cannot be read is skipped and
+            // the rest of the library is still scanned.
+            string[] files = new string[0], dirs = new string[0];
+            try { files = Directory.GetFiles(folder); dirs = Directory.GetDirectories(folder); } catch { }
+            foreach (string file in files) yield return file;
+            foreach (string dir in dirs) foreach (string file in EnumerateFilesCompat(dir)) yield return file;
         }
 
         private static string GetRelativePathCompat(string basePath, string path)

@@ -3,6 +3,7 @@
 // reaches RiaNativeHost as it does in the browser. Every path here is under HOME, so .ci/run
 // points HOME at a fresh temporary folder.
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -158,6 +159,8 @@ namespace RiaMusicShell.Tests
         public void ScanListsEachKindWithPlayableUris()
         {
             string music = Folder("Music", "a.mp3", "Live Set/#1.flac", "c.mp4", "notes.txt");
+            // Run as any user but root, a subfolder that cannot be read is left out of the scan.
+            Process.Start(new ProcessStartInfo("chmod", "000 \"" + Directory.CreateDirectory(Path.Combine(music, "Locked")).FullName + "\"") { UseShellExecute = false }).WaitForExit();
             using (Shell shell = new Shell(music))
             {
                 Assert.Equal("[[\"Live Set/#1.flac\",\"https://lib0.riamusic.local/Live%20Set/%231.flac\",true],[\"a.mp3\",\"https://lib0.riamusic.local/a.mp3\",true]]",
@@ -223,15 +226,20 @@ namespace RiaMusicShell.Tests
         }
 
         [Fact]
-        public void MediaAndLocationAreAllowedForTheAppPageOnly()
+        public void MediaAndLocationAreAllowedForTheAppAndLibraryPagesOnly()
         {
             const string microphone = "await navigator.mediaDevices.getUserMedia({ audio: true }).then(() => 'allowed', e => e.name)";
-            using (Shell shell = new Shell())
+            using (Shell shell = new Shell(Folder("Music")))
             {
                 Assert.Equal("\"allowed\"", shell.Run(microphone));
                 Assert.Equal("\"allowed\"", shell.Run("await new Promise(done => navigator.geolocation.getCurrentPosition(() => done('allowed'), e => done(e.code)))"));
-                shell.View.Invoke(new Action(() => shell.View.Source = new Uri("https://example.com/")));
-                Assert.Equal("\"NotAllowedError\"", shell.Run(microphone));
+                Func<string, string> microphoneOn = url =>
+                {
+                    shell.View.Invoke(new Action(() => shell.View.Source = new Uri(url)));
+                    return shell.Run(microphone);
+                };
+                Assert.Equal("\"allowed\"", microphoneOn("https://lib0.riamusic.local/"));
+                Assert.Equal("\"NotAllowedError\"", microphoneOn("https://riamusic.local.example.com/"));
             }
         }
     }
