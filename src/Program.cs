@@ -272,10 +272,7 @@ namespace RiaMusicShell
                 // A folder with no host here, because its mapping failed or it was added after the
                 // last remap, is skipped, since no playable URI can be built for it.
                 if (!mappedFolders.TryGetValue(folder, out host)) continue;
-                IEnumerable<string> files;
-                try { files = EnumerateFilesCompat(folder); }
-                catch { continue; }
-                foreach (string file in files)
+                foreach (string file in EnumerateFilesCompat(folder))
                 {
                     try
                     {
