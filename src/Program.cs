@@ -265,8 +265,7 @@ namespace RiaMusicShell
             StringBuilder sb = new StringBuilder();
             sb.Append("[");
             bool first = true;
-            var folders = config.LibraryFolders.Where(Directory.Exists).ToList();
-            foreach (string folder in folders)
+            foreach (string folder in config.LibraryFolders.Where(Directory.Exists))
             {
                 string host;
                 // A folder with no host here, because its mapping failed or it was added after the
@@ -306,7 +305,7 @@ namespace RiaMusicShell
             sb.Append("]");
             // "granted" depends only on whether any folder is configured. It can be true while
             // items is empty because no folder exists or none is mapped.
-            return "{\"supported\":true," + "\"granted\":" + (config.LibraryFolders.Count > 0 ? "true" : "false") + ",\"items\":" + sb.ToString() + "}";
+            return "{\"supported\":true,\"granted\":" + (config.LibraryFolders.Count > 0 ? "true" : "false") + ",\"items\":" + sb.ToString() + "}";
         }
 
         internal string LibraryStatusJson()
