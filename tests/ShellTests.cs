@@ -1,4 +1,4 @@
-// The shell's jobs (../shared/JOBS.md), each run through page script in the running program:
+// The shell's features, each run through page script in the running program:
 // Program.Main shows MainForm, InitAsync runs on the WebView2 stand-in, and window.RiaBridge
 // reaches RiaNativeHost as it does in the browser. Every path here is under HOME, so .ci/run
 // points HOME at a fresh temporary folder.
